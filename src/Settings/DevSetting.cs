@@ -1,0 +1,18 @@
+using BepInEx.Configuration;
+
+namespace BuriedTreasures.Settings;
+
+/// <summary>
+/// Holds a fixed value that no config file can change.
+/// </summary>
+internal readonly struct DevSetting<T>
+{
+    private readonly T _fixedValue;
+
+    public DevSetting(T fixedValue)
+    {
+        _fixedValue = fixedValue;
+    }
+
+    public T Value => _fixedValue;
+}

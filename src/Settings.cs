@@ -113,7 +113,11 @@ namespace BuriedTreasures
             return true;
         }
 
-        private static void BindTwitch(ConfigFile config) { }
+        private static void BindTwitch(ConfigFile config)
+        {
+            Personal(config, "Twitch", "LinkCode", ref Twitch.LinkCode,
+                "From the game's own 'Your code' screen, or blank for no opted-in chatters.");
+        }
 
         private static void BindApi(ConfigFile config) { }
 

@@ -99,7 +99,7 @@ internal static class BuryController
             return false;
         }
 
-        return false;
+        return true;
     }
 
     private static bool Bury(Item item, Player player)

@@ -1,4 +1,3 @@
-using BuriedTreasures.Settings;
 using UnityEngine;
 
 namespace BuriedTreasures.Digging;

@@ -182,9 +182,9 @@ namespace BuriedTreasures.Loot {
     public int Euros   { get; }
 
     /// <summary>
-    /// Any currency other than EUR pays in dollars.
+    /// Any currency other than Euro pays in dollars.
     /// </summary>
-    public int For(Currency currency) => currency == Currency.EUR ? Euros : Dollars;
+    public int For(Currency currency) => currency == Currency.Euro ? Euros : Dollars;
     public override string ToString() => $"${Dollars} / {Euros} euro";
   }
 

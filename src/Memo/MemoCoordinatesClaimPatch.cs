@@ -24,7 +24,7 @@ internal static class MemoCoordinatesClaimPatch
             return;
         }
 
-        IslandUnlock.Raise(content.IslandNumber);
+        IslandRegistry.Unlock(content.IslandNumber);
         // Replacing the content with a plain note means a second pickup finds no coordinates and
         // unlocks nothing more.
         MemoNetwork.HostSet(__instance.ObjectId, content.AsClaimedNote());

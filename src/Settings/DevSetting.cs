@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 
-namespace BuriedTreasures.Settings;
+namespace BuriedTreasures;
 
 /// <summary>
 /// Holds a fixed value that no config file can change.

@@ -1,3 +1,4 @@
+using BuriedTreasures.Api;
 using BuriedTreasures.Chest;
 using BuriedTreasures.Items;
 using BuriedTreasures.Loot;

@@ -34,9 +34,9 @@ namespace BuriedTreasures.Chest
 
             // The template's own renderers are hidden and the new one becomes the only item
             // renderer, so skins cannot bring the old look back.
-            foreach (Renderer renderer in template.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer hidden in template.GetComponentsInChildren<Renderer>(true))
             {
-                renderer.enabled = false;
+                hidden.enabled = false;
             }
 
             Transform root = template.transform;

@@ -8,6 +8,7 @@ namespace BuriedTreasures.Memo
         Blank,
         Map,
         Text,
+        Coordinates,
     }
 
     /// <summary>Everything needed to draw one Memo.</summary>

@@ -31,6 +31,26 @@ public class RigidbodySync : MonoBehaviour
         var rig = GetComponent<Rigidbody>();
         if (rig != null) rig.isKinematic = kinematic;
     }
+
+    // Stand-in for the engine's collision response: a falling body comes to rest on whatever solid lies under it.
+    private void FixedUpdate()
+    {
+        var rig = GetComponent<Rigidbody>();
+        if (rig == null || rig.isKinematic || !IsSimulatedLocal) return;
+        float dt = Time.fixedDeltaTime, bottom = 0f;
+        Vector3 v = rig.linearVelocity + Physics.gravity * dt, pos = rig.position;
+        if (v.y > 0f) return;
+        foreach (var c in GetComponentsInChildren<Collider>())
+            if (c.enabled && !c.isTrigger) bottom = Mathf.Max(bottom, pos.y - c.bounds.min.y);
+        foreach (var hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 0.5f + bottom - v.y * dt, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.transform.IsChildOf(transform)) continue;
+            rig.position = new Vector3(pos.x, hit.point.y + bottom, pos.z);
+            rig.linearVelocity = new Vector3(v.x * 0.8f, -Physics.gravity.y * dt, v.z * 0.8f); // the step's gravity cancels out
+            rig.angularVelocity *= 0.8f;
+            return;
+        }
+    }
 }
 
 public class Item : NetworkBehaviour

@@ -32,6 +32,12 @@ public class RigidbodySync : MonoBehaviour
         if (rig != null) rig.isKinematic = kinematic;
     }
 
+    // Stand-in for the engine's joints: the hinged parts ride along with the body.
+    private void Awake()
+    {
+        foreach (var hinge in _extraHinges) if (hinge != null) hinge.isKinematic = true;
+    }
+
     // Stand-in for the engine's collision response: a falling body comes to rest on whatever solid lies under it.
     private void FixedUpdate()
     {
@@ -41,7 +47,7 @@ public class RigidbodySync : MonoBehaviour
         Vector3 v = rig.linearVelocity + Physics.gravity * dt, pos = rig.position;
         if (v.y > 0f) return;
         foreach (var c in GetComponentsInChildren<Collider>())
-            if (c.enabled && !c.isTrigger) bottom = Mathf.Max(bottom, pos.y - c.bounds.min.y);
+            if (c.enabled && !c.isTrigger && c.attachedRigidbody == rig) bottom = Mathf.Max(bottom, pos.y - c.bounds.min.y);
         foreach (var hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 0.5f + bottom - v.y * dt, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
             if (hit.collider.transform.IsChildOf(transform)) continue;

@@ -88,7 +88,8 @@ public static class GameWorld
 
     private static void Prepare()
     {
-        if (NetworkManager != null && (NetworkManager.IsServerStarted || NetworkManager.IsClientStarted)) Destroy();
+        // Leaving a running session shows the menu for a frame first, as the game does, so the end is seen.
+        if (NetworkManager != null && (NetworkManager.IsServerStarted || NetworkManager.IsClientStarted)) { Destroy(); Engine.Frame(); }
         if (!_registered)
         {
             _registered = true;

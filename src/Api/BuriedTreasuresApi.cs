@@ -119,21 +119,12 @@ namespace BuriedTreasures.Api
             return new DigResult(DigStatus.Unearthed, $"You dug up {name}!");
         }
 
-        internal static void RaiseItemBuried(BuriedItem item) => Raise(() => ItemBuried?.Invoke(item));
+        internal static void RaiseItemBuried(BuriedItem item) => ItemBuried?.Invoke(item);
 
-        internal static void RaiseItemUnearthed(BuriedItem item) => Raise(() => ItemUnearthed?.Invoke(item));
+        internal static void RaiseItemUnearthed(BuriedItem item) => ItemUnearthed?.Invoke(item);
 
-        internal static void RaiseItemRemoved(BuriedItem item) => Raise(() => ItemRemoved?.Invoke(item));
+        internal static void RaiseItemRemoved(BuriedItem item) => ItemRemoved?.Invoke(item);
 
-        internal static void RaiseBuriedItemsReset() => Raise(() => BuriedItemsReset?.Invoke());
-
-        /// <summary>
-        /// Another plug-in's handler that throws must not break the list change that raised it.
-        /// </summary>
-        private static void Raise(Action raise)
-        {
-            try { raise(); }
-            catch (Exception e) { Plugin.Log.LogError($"[Api] A buried-item event handler failed: {e}"); }
-        }
+        internal static void RaiseBuriedItemsReset() => BuriedItemsReset?.Invoke();
     }
 }

@@ -30,17 +30,15 @@ public class ApiTests
     }
 
     [Fact]
-    public void BuryDigAndRemoveChangeTheListAndRaiseTheirEventsPastAFailingHandler()
+    public void BuryDigAndRemoveChangeTheListAndRaiseTheirEvents()
     {
         Session.Start();
         Player player = Player.LocalPlayer;
         var events = new List<string>();
-        Action<BuriedItem> failing = _ => throw new InvalidOperationException("another plug-in's bug");
         Action<BuriedItem> buried = i => events.Add("buried " + i.GameItemId), unearthed = i => events.Add("unearthed " + i.GameItemId),
             removed = i => events.Add("removed " + i.GameItemId);
         Action reset = () => events.Add("reset");
         BuriedTreasuresApi.ItemBuried += buried;
-        BuriedTreasuresApi.ItemBuried += failing;
         BuriedTreasuresApi.ItemUnearthed += unearthed;
         BuriedTreasuresApi.ItemRemoved += removed;
         BuriedTreasuresApi.BuriedItemsReset += reset;
@@ -52,7 +50,6 @@ public class ApiTests
             Session.Frames(5);
             Guid rockId = BuriedTreasuresApi.BuryItem(rock);
             Guid roll = BuriedTreasuresApi.BuryLootRoll(ground.point + Vector3.right * 5f);
-            Assert.Contains("[Api] A buried-item event handler failed", Session.Log);
             Assert.Equal(new[] { rockId, roll }, BuriedItemStore.Snapshot().Select(i => i.Id));
 
             Assert.True(BuriedTreasuresApi.Remove(roll));
@@ -72,7 +69,6 @@ public class ApiTests
         }
         finally
         {
-            BuriedTreasuresApi.ItemBuried -= failing;
             BuriedTreasuresApi.ItemBuried -= buried;
             BuriedTreasuresApi.ItemUnearthed -= unearthed;
             BuriedTreasuresApi.ItemRemoved -= removed;

@@ -19,9 +19,10 @@ public class RadarUI : MonoBehaviour { }
 
 public class ItemExtraRigidbody : MonoBehaviour { public Rigidbody Rig; }
 
-public class RigidbodySync : MonoBehaviour
+public class RigidbodySync : NetworkBehaviour
 {
     [SerializeField] internal Rigidbody[] _extraHinges = new Rigidbody[0];
+    private SyncVar<Vector3> _hostPosition = new SyncVar<Vector3>(); // stand-in: carries where the host's body lies to remote copies
 
     // The host (or an offline game) simulates the bodies.
     public bool IsSimulatedLocal => InstanceFinder.IsServerStarted || !InstanceFinder.IsClientStarted;
@@ -36,21 +37,25 @@ public class RigidbodySync : MonoBehaviour
     private void Awake()
     {
         foreach (var hinge in _extraHinges) if (hinge != null) hinge.isKinematic = true;
+        _hostPosition.OnChange += (previous, next, asServer) => { if (!asServer && !IsSimulatedLocal) transform.position = next; };
     }
 
     // Stand-in for the engine's collision response: a falling body comes to rest on whatever solid lies under it.
     private void FixedUpdate()
     {
         var rig = GetComponent<Rigidbody>();
-        if (rig == null || rig.isKinematic || !IsSimulatedLocal) return;
+        if (rig == null || rig.isKinematic) return;
         float dt = Time.fixedDeltaTime, bottom = 0f;
+        if (!IsSimulatedLocal) { rig.linearVelocity = -Physics.gravity * dt; return; } // the host moves this copy: the step's gravity cancels out
         Vector3 v = rig.linearVelocity + Physics.gravity * dt, pos = rig.position;
+        if (IsServerInitialized) _hostPosition.Value = pos;
         if (v.y > 0f) return;
         foreach (var c in GetComponentsInChildren<Collider>())
             if (c.enabled && !c.isTrigger && c.attachedRigidbody == rig) bottom = Mathf.Max(bottom, pos.y - c.bounds.min.y);
         foreach (var hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 0.5f + bottom - v.y * dt, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
-            if (hit.collider.transform.IsChildOf(transform)) continue;
+            // Another body counts only below this one's bottom, never one it overlaps (else two overlapping bodies lift each other without end).
+            if (hit.collider.transform.IsChildOf(transform) || (hit.rigidbody != null && hit.point.y > pos.y - bottom + 0.01f)) continue;
             rig.position = new Vector3(pos.x, hit.point.y + bottom, pos.z);
             rig.linearVelocity = new Vector3(v.x * 0.8f, -Physics.gravity.y * dt, v.z * 0.8f); // the step's gravity cancels out
             rig.angularVelocity *= 0.8f;

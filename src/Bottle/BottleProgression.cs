@@ -87,7 +87,7 @@ namespace BuriedTreasures.Bottle
                 }
                 int index = GameInfo.GetIndexOfBait(bait);
                 // Only baits whose index lies within the game's bait list.
-                if (index > 0 && index < all.Count)
+                if (index >= 0 && index < all.Count)
                 {
                     into.Add(bait);
                 }

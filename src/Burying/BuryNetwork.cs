@@ -286,7 +286,8 @@ internal static class BuryNetwork
     {
         NetHandlerUtil.Guarded("[Bury]", "bury request", () =>
         {
-            if (msg.GameItemId == byte.MaxValue)
+            // A client always names the object it buries; only the host buries loot, which has none.
+            if (msg.GameItemId == byte.MaxValue || msg.ObjectId == NoObject)
             {
                 Plugin.Log.LogWarning($"[Bury] Refused a bury from {Who(sender)}: it named no item.");
                 return;

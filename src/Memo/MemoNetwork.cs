@@ -568,7 +568,7 @@ namespace BuriedTreasures.Memo
                 if (ringCount < 0 || ringCount > MaxOutlinePoints)
                     throw new InvalidOperationException($"Malformed island outline: {ringCount} rings.");
                 Vector2[][] rings = new Vector2[ringCount][];
-                int points = 0;
+                long points = 0;
                 for (int i = 0; i < ringCount; i++)
                 {
                     int pointCount = r.ReadInt32();

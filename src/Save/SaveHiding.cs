@@ -40,14 +40,15 @@ internal static class SaveHiding
 
     internal static void Capture(PersistenceData data)
     {
-        // Only records that passed the fingerprint check on load, or were written by a save since,
-        // are carried into the new side record.
+        // Only records kept on load, or written by a save since, are carried into the new side
+        // record.
         data.Carried.AddRange(Carried.Values);
     }
 
     /// <summary>
     /// Keeps a carried record only if its player's current vanilla save still fingerprints the
-    /// same; otherwise that save was rewritten without this mod and the record is stale.
+    /// same, or the record is legacy and has no fingerprint; otherwise that save was rewritten
+    /// without this mod and the record is stale.
     /// </summary>
     internal static void Load(PersistenceData loaded, SaveManager.ServerSaveObject save)
     {
@@ -61,8 +62,11 @@ internal static class SaveHiding
             var saved = ulong.TryParse(item.SteamId, out var steamId)
                 ? SaveManager.GetSavedPlayer(steamId)
                 : null;
-            if (saved != null && Fingerprint(saved) == item.Fingerprint)
+            if (saved != null && (_legacySideFile || Fingerprint(saved) == item.Fingerprint))
             {
+                // A legacy record takes the save's fingerprint now, so it still holds once
+                // written into a version 2 record.
+                if (_legacySideFile) item.Fingerprint = Fingerprint(saved);
                 Carried[item.SteamId] = item;
             }
             else

@@ -64,6 +64,7 @@ public class IslandTests
     [InlineData(new[] { "#####", "#####", "##.##", "#####", "#####" }, 5, 2)] // a lake rings too
     [InlineData(new[] { "###..", "###..", "###..", ".....", "....#" }, 3, 1)] // a stray cell is dropped
     [InlineData(new[] { "###", "###", "###" }, 3, 1)] // land reaching the grid's edge closes
+    [InlineData(new[] { "###...", "###...", "###...", "...###", "...###", "...###" }, 3, 2)] // land touching only at a corner rings apart
     public void TheTracerRingsTheLandThatIsLeft(string[] rows, int size, int rings)
     {
         var occupancy = new bool[rows.Length, rows[0].Length];

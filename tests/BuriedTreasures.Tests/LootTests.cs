@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BuriedTreasures.Api;
+using BuriedTreasures.Bottle;
 using BuriedTreasures.Chest;
 using BuriedTreasures.Loot;
 using UnityEngine;
@@ -113,6 +114,15 @@ public class LootTests
                 Assert.Equal(euros + 7, MoneyManager.GetMoney(Currency.Euro));
                 break;
         }
+    }
+
+    [Fact]
+    public void AnUnlockedIslandOffersEachBaitInItsFolderEvenTheGamesFirst()
+    {
+        Session.Start();
+        BaitInfo first = GameInfo.AllBaits[0];
+        Resources.Register("Baits/island 1/" + first.name, first);
+        Assert.Contains(first, BottleProgression.UnlockedBaits());
     }
 
     [Theory]

@@ -67,36 +67,34 @@ public class MultiplayerTests
             Until(() => Player.LocalPlayer != null && Settings.TreasureChests.FlatHitpoints.Value == 777, host, "the host settings");
             Vector3 spot = Player.LocalPlayer.transform.position + Vector3.forward * 2f;
 
-            // A Memo buried by id with its note comes up as a Memo carrying that note.
-            var noteId = Guid.NewGuid();
-            var note = new BuriedItemState { IsMemo = true, MemoMode = 2, MemoText = "Meet me at the dock" };
-            Assert.True(BuryNetwork.RequestBury(noteId, spot, 201, note, null));
-            Until(() => BuriedItemStore.TryGet(noteId, out _), host, "the buried Memo in the client's list");
-            Assert.True(BuriedItemStore.TryGet(noteId, out BuriedItem buried));
-            Assert.True(BuryNetwork.RequestDig(buried, spot, Quaternion.identity));
-            Item memo = null;
-            Until(() => !BuriedItemStore.TryGet(noteId, out _) && (memo = MemoSaying("Meet me at the dock")) != null, host, "the dug-up Memo");
+            // Twelve Memos asked for, one a second as the host allows: each lands in the client's hands and pushes the
+            // one held before into its eight pockets and, once they are full, onto the ground.
+            for (int n = 1; n <= 12; n++)
+            {
+                Assert.True(MemoNetwork.RequestSpawn(MemoMessage.Of("Note " + n), spot));
+                Thread.Sleep(1100);
+            }
+            Until(() => new[] { 9, 10, 11 }.All(n => MemoSaying("Note " + n) is { SyncedHolder: null }), host, "three Memos on the ground");
 
-            // The client rewrites the Memo within reach, then buries that very object: the host takes its state.
+            // The client rewrites one within reach, then buries that very object: the host takes its state, and the
+            // Memo dug up carries that note.
+            Item memo = MemoSaying("Note 9");
             Assert.True(MemoNetwork.RequestSet(memo, MemoMessage.Of("Gone fishing")));
             Until(() => Text(memo) == "Gone fishing", host, "the rewritten Memo");
-            var liveId = Guid.NewGuid();
-            Assert.True(BuryNetwork.RequestBury(liveId, memo.transform.position, 201, null, memo));
-            Until(() => memo == null && BuriedItemStore.TryGet(liveId, out _), host, "the live Memo buried");
-            Assert.True(BuriedItemStore.TryGet(liveId, out buried));
+            Guid liveId = BuriedTreasuresApi.BuryItem(memo);
+            Until(() => memo == null && BuriedItemStore.TryGet(liveId, out _), host, "the Memo buried");
+            Assert.True(BuriedItemStore.TryGet(liveId, out BuriedItem buried));
             Assert.Equal("Gone fishing", buried.State.MemoText);
             Assert.True(BuryNetwork.RequestDig(buried, spot, Quaternion.identity));
-            Until(() => (memo = MemoSaying("Gone fishing")) != null, host, "the Memo dug up again");
+            Until(() => !BuriedItemStore.TryGet(liveId, out _) && (memo = MemoSaying("Gone fishing")) != null, host, "the dug-up Memo");
             int memoObject = memo.ObjectId;
 
-            // Two rocks buried, one removed; digging the removed one is refused by the host.
-            Guid kept = Guid.NewGuid(), removed = Guid.NewGuid();
-            Assert.True(BuryNetwork.RequestBury(kept, spot, 8, null, null));
-            Assert.True(BuryNetwork.RequestBury(removed, spot + Vector3.right, 8, null, null));
-            Until(() => BuriedItemStore.TryGet(removed, out _), host, "the rocks in the list");
+            // Two more buried, one removed; digging the removed one is refused by the host.
+            Guid kept = BuriedTreasuresApi.BuryItem(MemoSaying("Note 10")), removed = BuriedTreasuresApi.BuryItem(MemoSaying("Note 11"));
+            Until(() => BuriedItemStore.TryGet(kept, out _) && BuriedItemStore.TryGet(removed, out _), host, "the Memos in the list");
             Assert.True(BuriedItemStore.TryGet(removed, out BuriedItem removedItem));
             Assert.True(BuryNetwork.RequestRemove(removed));
-            Until(() => !BuriedItemStore.TryGet(removed, out _), host, "the removed rock gone from the list");
+            Until(() => !BuriedItemStore.TryGet(removed, out _), host, "the removed Memo gone from the list");
             Assert.True(BuryNetwork.RequestDig(removedItem, spot, Quaternion.identity));
             Until(() => host.Output.Contains($"{removed} isn't buried"), host, "the refused dig");
 
@@ -117,6 +115,7 @@ public class MultiplayerTests
 
     [Theory]
     [InlineData("no item", "it named no item")]
+    [InlineData("no object", "it named no item")]
     [InlineData("gone object", "the item is already gone")]
     [InlineData("other item", "it named item id 7, but object")]
     [InlineData("held", "the item is no longer loose in the world")]
@@ -133,6 +132,7 @@ public class MultiplayerTests
         switch (kind)
         {
             case "no item": request.GameItemId = byte.MaxValue; break;
+            case "no object": request.ObjectId = BuryNetwork.NoObject; break;
             case "gone object": request.ObjectId = 99999; break;
             case "other item": request.GameItemId = 7; break;
             case "empty id": request.Id = Guid.Empty; break;

@@ -103,6 +103,24 @@ public class SaveTests
     }
 
     [Fact]
+    public void ASideRecordFromBeforeVersion2StillCarriesThePocketItems()
+    {
+        Session.Start();
+        Player player = Player.LocalPlayer;
+        player.Inventory.Add(Spawn(CustomItemRegistry.Bottle.Prefab, player.transform.position), 3);
+        SaveManager.SaveGame();
+        PersistenceData side = Side();
+        side.Version = 1;
+        side.Carried.ForEach(c => c.Fingerprint = string.Empty);
+        File.WriteAllText(SidePath, JsonUtility.ToJson(side));
+
+        Session.End();
+        Session.Start();
+        SaveManager.LoadGame();
+        Assert.Equal(202, Player.LocalPlayer.Inventory.Slots[3].ID);
+    }
+
+    [Fact]
     public void AnUnreadableSideRecordLoadsAsEmpty()
     {
         Session.Start();

@@ -178,8 +178,6 @@ internal static class TargetedMessageFeed
                 yield break;
             }
 
-            // Only an answer earns the cooldown.
-            NextAskAllowed[steamId] = Time.unscaledTime + CooldownSeconds;
             // Written.Contains is passed in so notes already handed out this run are not queued a
             // second time.
             if (!PlayerMessageFeed.TryParse(body, Tag, Written.Contains, out PlayerMessage[] notes))
@@ -190,6 +188,8 @@ internal static class TargetedMessageFeed
                 yield break;
             }
 
+            // Only an answer that parses earns the cooldown.
+            NextAskAllowed[steamId] = Time.unscaledTime + CooldownSeconds;
             int before = Queues.TryGetValue(steamId, out List<PlayerMessage> old) ? old.Count : 0;
             // The answer replaces the queue instead of adding to it, so the server's list is the
             // whole truth; notes taken meanwhile are filtered by Written.

@@ -170,7 +170,7 @@ namespace BuriedTreasures.Memo.TreasureMap
 
             foreach (GameObject root in scene.GetRootGameObjects())
             {
-                foreach (MeshCollider obj in root.GetComponentsInChildren<MeshCollider>(true))
+                foreach (MeshCollider obj in root.GetComponentsInChildren<MeshCollider>())
                 {
                     if (!obj.enabled || obj.sharedMesh == null)
                         continue;

@@ -83,8 +83,14 @@ namespace BuriedTreasures.Memo.TreasureMap
         {
             int nx = occ.GetLength(0), nz = occ.GetLength(1);
             var next = new Dictionary<long, long>();
+            // A corner where land touches land only diagonally starts a second edge, kept here.
+            var pinched = new Dictionary<long, long>();
 
-            void AddEdge(int ai, int aj, int bi, int bj) => next[Key(ai, aj)] = Key(bi, bj);
+            void AddEdge(int ai, int aj, int bi, int bj) =>
+                (next.ContainsKey(Key(ai, aj)) ? pinched : next)[Key(ai, aj)] = Key(bi, bj);
+            // Positive where the walk a -> b -> c turns toward the land.
+            long Turn(long a, long b, long c) => (b / 100000 - a / 100000) * (c % 100000 - b % 100000)
+                - (b % 100000 - a % 100000) * (c / 100000 - b / 100000);
 
             for (int i = 0; i < nx; i++)
             {
@@ -99,7 +105,8 @@ namespace BuriedTreasures.Memo.TreasureMap
                     bool w = j == 0 || !occ[i, j - 1], e = j == nz - 1 || !occ[i, j + 1];
 
                     // Each boundary edge runs between cell corners with land on the same side, so
-                    // each corner gets one outgoing edge and the edges chain into closed loops.
+                    // each corner gets one outgoing edge (two where land touches only diagonally)
+                    // and the edges chain into closed loops.
                     if (n) AddEdge(i, j + 1, i, j);
                     if (s) AddEdge(i + 1, j, i + 1, j + 1);
                     if (w) AddEdge(i, j, i + 1, j);
@@ -108,21 +115,27 @@ namespace BuriedTreasures.Memo.TreasureMap
             }
 
             var loops = new List<List<Vector2>>();
-            var visited = new HashSet<long>();
+            var visited = new HashSet<(long, long)>();
             foreach (long start in new List<long>(next.Keys))
             {
-                if (visited.Contains(start))
+                if (visited.Contains((start, next[start])))
                     continue;
 
                 var loop = new List<Vector2>();
-                long current = start;
-                while (!visited.Contains(current) && next.ContainsKey(current))
+                long current = start, previous = start;
+                while (next.TryGetValue(current, out long to))
                 {
-                    visited.Add(current);
+                    // Where land touches only diagonally, the edge turning toward the land keeps
+                    // each loop to its own land.
+                    if (pinched.TryGetValue(current, out long other) && Turn(previous, current, other) > 0)
+                        to = other;
+                    if (!visited.Add((current, to)))
+                        break;
                     // Decodes Key, which holds up to 100000 corners along j.
                     int i = (int)(current / 100000), j = (int)(current % 100000);
                     loop.Add(new Vector2(ox + i * cell, oz + j * cell));
-                    current = next[current];
+                    previous = current;
+                    current = to;
                 }
 
                 // A walk shorter than a single cell's four corners is not a ring of its own.

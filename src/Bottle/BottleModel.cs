@@ -22,10 +22,10 @@ namespace BuriedTreasures.Bottle
             Material material = CreatureProp.FindItemMaterial(template);
             // The template's own renderers are hidden, not removed, and the new model is the only
             // one left visible.
-            Renderer[] built = template.GetComponentsInChildren<Renderer>(true);
-            for (int i = 0; i < built.Length; i++)
+            Renderer[] hidden = template.GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < hidden.Length; i++)
             {
-                built[i].enabled = false;
+                hidden[i].enabled = false;
             }
             Transform prefab = template.transform;
             // Dividing by the parent's scale keeps the model at world size; a parent scaled 2
@@ -104,12 +104,12 @@ namespace BuriedTreasures.Bottle
         {
             ItemColliders.FitPickUp(template, model, mesh);
             // Box colliders in the world set take the model's bounds.
-            Collider[] trimmed = ItemFields.WorldColliders.Invoke(template);
-            if (trimmed == null)
+            Collider[] colliders = ItemFields.WorldColliders.Invoke(template);
+            if (colliders == null)
             {
                 return;
             }
-            foreach (Collider collider in trimmed)
+            foreach (Collider collider in colliders)
             {
                 if (collider is not BoxCollider box)
                 {

@@ -199,14 +199,14 @@ internal static class BuryNetwork
         }
 
         Item spawned = null;
-        var y = Settings.Digging.UnearthSpawnHeight.Value;
+        var spawnHeight = Settings.Digging.UnearthSpawnHeight.Value;
         Vector3 buriedAt;
 
         if (item.IsLootRoll)
         {
             // Rolled now, on the host, from the buried-treasure table.
             var contents = Loot.LootTable.Drop(Settings.Loot.BuriedTreasure.Value, spawnPosition,
-                spawnRotation, y, digger, Loot.LootTable.IslandMoney, "Dig");
+                spawnRotation, spawnHeight, digger, Loot.LootTable.IslandMoney, "Dig");
             if (!contents.HasValue)
                 // Nothing dropped; it stays in the ground.
                 return false;
@@ -214,7 +214,7 @@ internal static class BuryNetwork
         else
         {
             spawned = Items.LooseItemSpawner.Spawn(item.GameItemId,
-                spawnPosition, spawnRotation, y, "Dig", item.State);
+                spawnPosition, spawnRotation, spawnHeight, "Dig", item.State);
             if (spawned == null)
                 return false;
 
@@ -551,19 +551,19 @@ internal static class BuryNetwork
         if (s == null)
             return;
 
-        var i = s.Saved;
-        w.WriteSingle(i.Cookness);
-        w.WriteSingle(i.BettingMultiplier);
-        w.WriteSingle(i.Weight);
-        w.WriteSingle(i.KillScoreMultiplier);
-        w.WriteBoolean(i.IsDripCreature);
-        w.WriteUInt8Unpacked(i.SkinIndex);
-        w.WriteUInt8Unpacked(i.Sight);
-        w.WriteUInt8Unpacked(i.BarrelAttachment);
-        w.WriteUInt8Unpacked(i.AmmoType);
-        w.WriteBoolean(i.ExtendedMag);
-        w.WriteBoolean(i.LaserSight);
-        w.WriteUInt8Unpacked(i.Sharpness);
+        var saved = s.Saved;
+        w.WriteSingle(saved.Cookness);
+        w.WriteSingle(saved.BettingMultiplier);
+        w.WriteSingle(saved.Weight);
+        w.WriteSingle(saved.KillScoreMultiplier);
+        w.WriteBoolean(saved.IsDripCreature);
+        w.WriteUInt8Unpacked(saved.SkinIndex);
+        w.WriteUInt8Unpacked(saved.Sight);
+        w.WriteUInt8Unpacked(saved.BarrelAttachment);
+        w.WriteUInt8Unpacked(saved.AmmoType);
+        w.WriteBoolean(saved.ExtendedMag);
+        w.WriteBoolean(saved.LaserSight);
+        w.WriteUInt8Unpacked(saved.Sharpness);
 
         // Memo and treasure-map fields.
         w.WriteBoolean(s.IsMemo);
@@ -582,19 +582,19 @@ internal static class BuryNetwork
             return null;
 
         var s = new BuriedItemState();
-        var i = s.Saved;
-        i.Cookness = r.ReadSingle();
-        i.BettingMultiplier = r.ReadSingle();
-        i.Weight = r.ReadSingle();
-        i.KillScoreMultiplier = r.ReadSingle();
-        i.IsDripCreature = r.ReadBoolean();
-        i.SkinIndex = r.ReadUInt8Unpacked();
-        i.Sight = r.ReadUInt8Unpacked();
-        i.BarrelAttachment = r.ReadUInt8Unpacked();
-        i.AmmoType = r.ReadUInt8Unpacked();
-        i.ExtendedMag = r.ReadBoolean();
-        i.LaserSight = r.ReadBoolean();
-        i.Sharpness = r.ReadUInt8Unpacked();
+        var saved = s.Saved;
+        saved.Cookness = r.ReadSingle();
+        saved.BettingMultiplier = r.ReadSingle();
+        saved.Weight = r.ReadSingle();
+        saved.KillScoreMultiplier = r.ReadSingle();
+        saved.IsDripCreature = r.ReadBoolean();
+        saved.SkinIndex = r.ReadUInt8Unpacked();
+        saved.Sight = r.ReadUInt8Unpacked();
+        saved.BarrelAttachment = r.ReadUInt8Unpacked();
+        saved.AmmoType = r.ReadUInt8Unpacked();
+        saved.ExtendedMag = r.ReadBoolean();
+        saved.LaserSight = r.ReadBoolean();
+        saved.Sharpness = r.ReadUInt8Unpacked();
 
         s.IsMemo = r.ReadBoolean();
         s.MemoMode = r.ReadInt32();

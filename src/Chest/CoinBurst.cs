@@ -213,12 +213,12 @@ internal static class CoinBurst
 
         // Palette entries go into UV channel 0, so a face's colour comes from where it samples the
         // material's texture.
-        void Vert(Vector3 vertex, Vector3 normal, Vector2 uv2)
+        void Vert(Vector3 vertex, Vector3 normal, Vector2 paletteUv)
         {
             v.Add(vertex);
             n.Add(normal);
             t.Add(MeshTangents.ForNormal(normal));
-            uv.Add(uv2);
+            uv.Add(paletteUv);
         }
 
         var mesh = new Mesh { name = "BuriedTreasures_Coin" };

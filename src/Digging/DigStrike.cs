@@ -34,8 +34,8 @@ namespace BuriedTreasures.Digging
 
             // Shovel digs skip the UnearthWithStrikes setting and the distance check. Every other
             // source must be within MaxStrikeDistance of the feet.
-            bool blocked = source == DigSource.Shovel;
-            if (!blocked && !Settings.Digging.UnearthWithStrikes.Value)
+            bool isShovel = source == DigSource.Shovel;
+            if (!isShovel && !Settings.Digging.UnearthWithStrikes.Value)
                 return;
 
             Player player = Player.LocalPlayer;
@@ -45,7 +45,7 @@ namespace BuriedTreasures.Digging
             if (!CooldownReady)
                 return;
 
-            if (!blocked)
+            if (!isShovel)
             {
                 float farthest = Settings.Digging.MaxStrikeDistance.Value;
                 if ((hitPoint - player.Movement.CurFeetWorldPos).sqrMagnitude > farthest * farthest)

@@ -61,7 +61,7 @@ namespace BuriedTreasures.Loot {
     /// draw. A null or empty table gives an empty list.
     /// </summary>
     public static List<BottleContent> Roll(string table) {
-      var fragments = new List<BottleContent>();
+      var entries = new List<BottleContent>();
       var weights   = new List<float>();
       var total     = 0f;
 
@@ -79,15 +79,15 @@ namespace BuriedTreasures.Loot {
         // A missing, zero or nonsense weight counts as 1.
         if (colon < 0 || !float.TryParse(token.Substring(colon + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var weight) || weight <= 0f) weight = 1f;
 
-        fragments.Add(content);
+        entries.Add(content);
         weights.Add(weight);
         total += weight;
       }
 
       // Draw without replacement: the roll is ordered, so the common result is the one most
       // likely to be dropped and a rare one is behind it.
-      var order = new List<BottleContent>(fragments.Count);
-      while (fragments.Count > 0) {
+      var order = new List<BottleContent>(entries.Count);
+      while (entries.Count > 0) {
         // Range(0, total) can return total itself; the inner loop's index bound stops at the last
         // entry, so that edge still picks an entry.
         var pick = UnityEngine.Random.Range(0f, total);
@@ -95,11 +95,11 @@ namespace BuriedTreasures.Loot {
         float cumulative = weights[0];
         while (cumulative < pick && index < weights.Count - 1) cumulative += weights[++index];
 
-        order.Add(fragments[index]);
+        order.Add(entries[index]);
         // Removing the picked weight from the total keeps each later draw proportional to the
         // entries still left.
         total -= weights[index];
-        fragments.RemoveAt(index);
+        entries.RemoveAt(index);
         weights.RemoveAt(index);
       }
       return order;

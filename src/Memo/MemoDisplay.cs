@@ -16,15 +16,15 @@ namespace BuriedTreasures.Memo
         private MeshFilter _grid;
         private MeshFilter _marks;
         private Transform _playerDot;
-        private MeshFilter _memo;
+        private MeshFilter _textInk;
         private Renderer _gridRenderer;
         private Renderer _marksRenderer;
         private Renderer _playerDotRenderer;
-        private Renderer _memoRenderer;
+        private Renderer _textRenderer;
         private InkMeshBuilder _ink;
         private Mesh _gridMesh;
         private Mesh _marksMesh;
-        private Mesh _memoMesh;
+        private Mesh _textMesh;
 
         private MemoMode Mode { get; set; }
 
@@ -78,7 +78,7 @@ namespace BuriedTreasures.Memo
                 Map = null;
                 _text = message.Text;
                 Mode = MemoMode.Text;
-                _memoDirty = true;
+                _textDirty = true;
             }
             else
             {
@@ -95,11 +95,11 @@ namespace BuriedTreasures.Memo
             _item = GetComponent<Item>();
             _grid = FindInk(MemoModel.GridObjectName);
             _marks = FindInk(MemoModel.MarksObjectName);
-            _memo = FindInk(MemoModel.TextObjectName);
+            _textInk = FindInk(MemoModel.TextObjectName);
             MeshFilter playerDot = FindInk(MemoModel.PlayerDotObjectName);
 
             // Without every ink object the display stays unready, so LateUpdate does nothing.
-            if (_item == null || _grid == null || _marks == null || _memo == null || playerDot == null)
+            if (_item == null || _grid == null || _marks == null || _textInk == null || playerDot == null)
             {
                 Plugin.Log.LogError(
                     $"[{nameof(Memo)}] A {nameof(Memo)} is missing its ink objects; it won't draw anything.");
@@ -110,7 +110,7 @@ namespace BuriedTreasures.Memo
             _gridRenderer = _grid.GetComponent<Renderer>();
             _playerDotRenderer = playerDot.GetComponent<Renderer>();
             _marksRenderer = _marks.GetComponent<Renderer>();
-            _memoRenderer = _memo.GetComponent<Renderer>();
+            _textRenderer = _textInk.GetComponent<Renderer>();
 
             // One mesh each, owned by this display and destroyed in OnDestroy; MarkDynamic because
             // they are rebuilt often.
@@ -122,14 +122,14 @@ namespace BuriedTreasures.Memo
             _marksMesh.MarkDynamic();
             _marks.sharedMesh = _marksMesh;
 
-            _memoMesh = new Mesh { name = MemoModel.TextObjectName };
-            _memoMesh.MarkDynamic();
-            _memo.sharedMesh = _memoMesh;
+            _textMesh = new Mesh { name = MemoModel.TextObjectName };
+            _textMesh.MarkDynamic();
+            _textInk.sharedMesh = _textMesh;
 
             // Hidden until something is drawn; the grid renderer is left as the prefab had it.
             _marksRenderer.enabled = false;
             _playerDotRenderer.enabled = false;
-            _memoRenderer.enabled = false;
+            _textRenderer.enabled = false;
             _ready = true;
         }
 
@@ -145,9 +145,9 @@ namespace BuriedTreasures.Memo
                 Destroy(_marksMesh);
             }
 
-            if (_memoMesh != null)
+            if (_textMesh != null)
             {
-                Destroy(_memoMesh);
+                Destroy(_textMesh);
             }
         }
 
@@ -167,7 +167,7 @@ namespace BuriedTreasures.Memo
                 _gridRenderer.enabled = false;
                 _marksRenderer.enabled = false;
                 _playerDotRenderer.enabled = false;
-                _memoRenderer.enabled = false;
+                _textRenderer.enabled = false;
                 return;
             }
 
@@ -177,14 +177,14 @@ namespace BuriedTreasures.Memo
                 _marksRenderer.enabled = false;
                 _playerDotRenderer.enabled = false;
                 // The text is also redrawn when the text-height setting changes.
-                if (_memoDirty || !Mathf.Approximately(_drawnTextHeight, Settings.Memos.TextHeight.Value))
+                if (_textDirty || !Mathf.Approximately(_drawnTextHeight, Settings.Memos.TextHeight.Value))
                 {
                     RedrawText(sheet);
                 }
                 return;
             }
 
-            _memoRenderer.enabled = false;
+            _textRenderer.enabled = false;
             _gridRenderer.enabled = true;
 
             Rect world = MapWorld.BoundsForMark(Map, Settings.TreasureMaps.MapZoom.Value);
@@ -241,12 +241,12 @@ namespace BuriedTreasures.Memo
 
         private void RedrawText(MemoSheet sheet)
         {
-            _memoDirty = false;
+            _textDirty = false;
             _drawnTextHeight = Settings.Memos.TextHeight.Value;
             TextInk.Draw(Ink(sheet), sheet, _text);
-            _ink.WriteTo(_memoMesh);
+            _ink.WriteTo(_textMesh);
             // A message that makes no ink keeps the renderer off.
-            _memoRenderer.enabled = !_ink.IsEmpty;
+            _textRenderer.enabled = !_ink.IsEmpty;
         }
 
         private void MovePlayerDot(MemoSheet sheet, MapProjection projection)
@@ -281,7 +281,7 @@ namespace BuriedTreasures.Memo
 
         private MemoContent _content;
         private bool _marksDirty = true;
-        private bool _memoDirty = true;
+        private bool _textDirty = true;
         private float _drawnTextHeight = -1f;
 
         private bool _ready;

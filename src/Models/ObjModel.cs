@@ -111,9 +111,9 @@ internal sealed class ObjModel
             {
                 face.Add(_positions[corner.Position]);
             }
-            var fallbackNormal = NewellNormal(face);
-            Triangulate(face, fallbackNormal, triangle);
-            var meshFaceNormal = fileToMesh.MultiplyVector(fallbackNormal).normalized;
+            var faceNormal = NewellNormal(face);
+            Triangulate(face, faceNormal, triangle);
+            var meshFaceNormal = fileToMesh.MultiplyVector(faceNormal).normalized;
             var uv = faceUv(faceIndex);
 
             int VertexOf(Corner corner)
@@ -169,24 +169,24 @@ internal sealed class ObjModel
             tangents.Add(MeshTangents.ForNormal(normal));
         }
 
-        var faceted = new Mesh { name = name };
+        var mesh = new Mesh { name = name };
         // The 16-bit index format addresses at most 65535 vertices, so larger meshes need 32-bit
         // indices.
         if (vertices.Count > ushort.MaxValue)
         {
-            faceted.indexFormat = IndexFormat.UInt32;
+            mesh.indexFormat = IndexFormat.UInt32;
         }
-        faceted.SetVertices(vertices);
-        faceted.SetNormals(normals);
-        faceted.SetTangents(tangents);
-        faceted.SetUVs(0, uvs);
-        faceted.subMeshCount = triangleLists.Length;
+        mesh.SetVertices(vertices);
+        mesh.SetNormals(normals);
+        mesh.SetTangents(tangents);
+        mesh.SetUVs(0, uvs);
+        mesh.subMeshCount = triangleLists.Length;
         for (var i = 0; i < triangleLists.Length; i++)
         {
-            faceted.SetTriangles(triangleLists[i], i);
+            mesh.SetTriangles(triangleLists[i], i);
         }
-        faceted.RecalculateBounds();
-        return faceted;
+        mesh.RecalculateBounds();
+        return mesh;
     }
 
     private void ParseLine(string line)

@@ -109,9 +109,9 @@ internal static class SaveHiding
         text.Append(" |");
         if (save.OwnedBaits != null)
         {
-            foreach (var bagId in save.OwnedBaits)
+            foreach (var baitId in save.OwnedBaits)
             {
-                text.Append(bagId).Append(',');
+                text.Append(baitId).Append(',');
             }
         }
         return text.ToString();

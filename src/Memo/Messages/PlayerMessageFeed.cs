@@ -218,7 +218,7 @@ namespace BuriedTreasures.Memo.Messages
             // The arrays are paired by index, and any extra entries are dropped. Example: 5 ids
             // and 4 texts give at most 4 notes.
             int count = Mathf.Min(payload.ids.Length, payload.messages.Length);
-            var out_ = new List<PlayerMessage>(count);
+            var kept = new List<PlayerMessage>(count);
             for (int i = 0; i < count; i++)
             {
                 // Authors are optional, and a short authors array leaves the later notes with a
@@ -227,9 +227,9 @@ namespace BuriedTreasures.Memo.Messages
                 var m = new PlayerMessage(payload.ids[i]?.Trim(), payload.messages[i]?.Trim(), author?.Trim());
                 // Notes that fail IsValid after trimming are dropped silently, along with any id
                 // the caller's predicate rejects.
-                if (m.IsValid && !skip(m.Id)) out_.Add(m);
+                if (m.IsValid && !skip(m.Id)) kept.Add(m);
             }
-            messages = out_.ToArray();
+            messages = kept.ToArray();
             return true;
         }
 

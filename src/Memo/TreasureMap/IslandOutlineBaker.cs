@@ -125,10 +125,10 @@ namespace BuriedTreasures.Memo.TreasureMap
                 // Converts the area threshold to cells. Example: cell 2 gives ceil(100/4) = 25
                 // cells.
                 int minCells = Mathf.CeilToInt(MinComponentArea / (cell * cell));
-                var ringsOut = IslandOutlineTracer.Trace(occupancy, originX, originZ, cell, minCells, Epsilon);
+                var rings = IslandOutlineTracer.Trace(occupancy, originX, originZ, cell, minCells, Epsilon);
 
-                IslandOutlines.AddOutline(scene.name, ringsOut);
-                Plugin.Log.LogDebug($"[Memo] Traced {ringsOut.Count} coastline ring(s) for custom map '{scene.name}'.");
+                IslandOutlines.AddOutline(scene.name, rings);
+                Plugin.Log.LogDebug($"[Memo] Traced {rings.Count} coastline ring(s) for custom map '{scene.name}'.");
                 MemoNetwork.HostShareOutline(scene.name);
             }
             catch (Exception ex)

@@ -58,8 +58,8 @@ namespace BuriedTreasures.Memo.TreasureMap
                 if (baked != null)
                     rings.AddRange(baked);
 
-                foreach (Vector2[][] ring in _runtime.Values)
-                    rings.AddRange(ring);
+                foreach (Vector2[][] sceneRings in _runtime.Values)
+                    rings.AddRange(sceneRings);
 
                 // Cache the combined sequence once the native islands are placed.
                 Vector2[][] combined = [.. rings];

@@ -40,7 +40,7 @@ namespace BuriedTreasures.Bottle
             // A content set with BottleLoot.Set replaces the Settings.Loot.Bottle roll. Take
             // clears it either way.
             BottleContent content = LootTable.Drop(Settings.Loot.Bottle.Value, pos, rot, Settings.Loot.DropHeight.Value, ChestSession.TakeCredit(objectId), LootTable.IslandMoney, "Bottle", BottleLoot.Take(objectId));
-            PaidOutFx.HostDestroy(__instance, content, 7);
+            PaidOutFx.HostDestroy(__instance, content, CreatureProp.DestroyReasonImmediate);
         }
         private static void PlayShatterFx(Vector3 pos)
         {

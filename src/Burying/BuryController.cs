@@ -94,7 +94,7 @@ internal static class BuryController
         }
 
         // ID 255 is never buried
-        if (item.ID == 255)
+        if (item.ID == Loot.LootTable.NoItem)
         {
             return false;
         }

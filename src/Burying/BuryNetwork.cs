@@ -163,7 +163,7 @@ internal static class BuryNetwork
             }
 
             state = BuriedItemState.CaptureFrom(liveItem);
-            liveItem.DestroyItem((byte)0, byte.MaxValue);
+            liveItem.DestroyItem(Items.CreatureProp.DestroyReasonPoof, byte.MaxValue);
         }
 
         IslandRebaser.TryStamp(worldPosition, out var islandScene, out var localPosition);

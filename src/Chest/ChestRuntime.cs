@@ -110,7 +110,7 @@ namespace BuriedTreasures.Chest
 
             // TakeCredit can return null when nobody is recorded.
             BottleContent loot = LootTable.Drop(Settings.Loot.TreasureChest.Value, __instance.transform.position, __instance.transform.rotation, Settings.Loot.DropHeight.Value, ChestSession.TakeCredit(objectId), reward, "Chest");
-            PaidOutFx.HostDestroy(__instance, loot, 7);
+            PaidOutFx.HostDestroy(__instance, loot, CreatureProp.DestroyReasonImmediate);
         }
     }
 }

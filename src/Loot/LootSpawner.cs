@@ -67,7 +67,7 @@ internal static class LootSpawner
     private static bool TrySpawnItem(byte itemId, Func<Item, Item> spawn, string tag)
     {
         // An id of 255 is treated as no item and goes down the same path as an unregistered id.
-        Item prefab = itemId != 255 ? GameInfo.IDToItem(itemId) : null;
+        Item prefab = itemId != LootTable.NoItem ? GameInfo.IDToItem(itemId) : null;
         if (prefab == null)
         {
             Plugin.Log.LogWarning($"[{tag}] Can't drop item id {itemId}: it isn't registered.");

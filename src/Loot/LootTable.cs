@@ -205,7 +205,7 @@ namespace BuriedTreasures.Loot {
       // Only money drops use reason 7 with the marker; PaidOutFxPatch.Prefix checks for exactly
       // that pair.
       if (dropped.Kind == BottleContentKind.Money) {
-        prop.DestroyItem(7, PaidOutMarker);
+        prop.DestroyItem(Items.CreatureProp.DestroyReasonImmediate, PaidOutMarker);
         return;
       }
       prop.DestroyItem(otherwise, byte.MaxValue);
@@ -264,7 +264,7 @@ namespace BuriedTreasures.Loot {
 
     private static void Prefix(Item __instance, byte __0, byte __1) {
       // Both the reason and the marker must match, so other immediate destroys stay silent.
-      if (__0 != 7 || __1 != PaidOutFx.PaidOutMarker) return;
+      if (__0 != Items.CreatureProp.DestroyReasonImmediate || __1 != PaidOutFx.PaidOutMarker) return;
       // Limited to bottles and chests, so the memo and native items never play the burst even with
       // a matching pair.
       if (!(Items.CustomItemRegistry.Bottle.Is(__instance) || Items.CustomItemRegistry.Chest.Is(__instance))) return;

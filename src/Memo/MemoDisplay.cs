@@ -260,9 +260,9 @@ namespace BuriedTreasures.Memo
 
             Vector3 position = holder.Transform.position;
             // Only the holder's X and Z are mapped, as the map is a top-down view.
-            Vector2 onSheet = projection.ToSheet(position.x, position.z, 0.003f);
+            Vector2 onSheet = projection.ToSheet(position.x, position.z, MapInk.DotRadius);
             // Lifted a little above the paper so the dot isn't hidden in it.
-            _playerDot.localPosition = new Vector3(onSheet.x, onSheet.y, sheet.SurfaceZ(onSheet) + 0.0008f);
+            _playerDot.localPosition = new Vector3(onSheet.x, onSheet.y, sheet.SurfaceZ(onSheet) + MapInk.DotLift);
         }
 
         private MeshFilter FindInk(string objectName)

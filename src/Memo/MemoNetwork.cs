@@ -141,7 +141,7 @@ namespace BuriedTreasures.Memo
                 try
                 {
                     BuyItemLogic.Invoke(Server.Instance,
-                        new object[] { (byte)201, player, before, position, Quaternion.identity, true });
+                        new object[] { CustomItemRegistry.Memo.ItemId, player, before, position, Quaternion.identity, true });
                 }
                 catch (Exception e)
                 {

@@ -31,7 +31,7 @@ internal class Setting<T> : ICloudSetting
         _entry = entry;
         // Default is the entry's declared default, not the value in the file. _unboundValue is
         // left unset here, and OwnValue never reads it while _entry is set.
-        _fixedValue = (T)(object)entry.DefaultValue!;
+        _fixedValue = (T)entry.DefaultValue!;
     }
 
     /// <summary>The entry in the <c>.cfg</c>, or <c>null</c> on an unbound setting.</summary>

@@ -17,8 +17,7 @@ namespace BuriedTreasures.Memo.Messages
     internal static class PlayerMessageFeed
     {
         /// <summary>
-        /// Path asked of the service for a batch of random notes. MessagesApiRequest.Create also
-        /// receives RefillBelow, so a refill asks for that many at a time.
+        /// Path asked of the service for a batch of random notes.
         /// </summary>
         private const string RandomPath = "/messages_random";
         /// <summary>
@@ -76,10 +75,10 @@ namespace BuriedTreasures.Memo.Messages
         {
             // Only the server keeps and refills the pool. Clients ignore sightings.
             if (!InstanceFinder.IsServerStarted) return;
-            if (!Enabled) { MessageQueueLog.Write("[all] bottle: off, no ask"); return; }
+            if (!Enabled) { MessageQueueLog.Write($"{Tag} bottle: off, no ask"); return; }
             // At most one question in flight: two simultaneous sightings
             // would each read the same count and both fetch.
-            if (_fetching) { MessageQueueLog.Write("[all] bottle: ask in flight"); return; }
+            if (_fetching) { MessageQueueLog.Write($"{Tag} bottle: ask in flight"); return; }
 
             // Example: with 3 left and RefillBelow at 10, this sighting asks for more. With 10
             // left, it does not.
@@ -159,7 +158,7 @@ namespace BuriedTreasures.Memo.Messages
         private static IEnumerator Attempt()
         {
             // Create may return null. It is logged first and then dropped by the check below.
-            using (UnityWebRequest request = MessagesApiRequest.Create("GET", RandomPath, RefillBelow))
+            using (UnityWebRequest request = MessagesApiRequest.Create("GET", RandomPath, 10))
             {
                 MessageQueueLog.Sent(Tag, request, "GET", RandomPath);
                 if (request == null) yield break;
